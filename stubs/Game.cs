@@ -223,13 +223,6 @@ public sealed class InventoryElement : MonoBehaviour
 public sealed class UITooltip : MonoBehaviour
 {
     public string m_topic = "";
-    public string m_text = "";
-    public RectTransform m_anchor;
 
-    public void Set(string topic, string text, RectTransform anchor, Vector2 offset)
-    {
-        m_topic = topic;
-        m_text = text;
-        m_anchor = anchor;
-    }
+    public void Set(string topic, string text, RectTransform anchor, Vector2 offset) => m_topic = topic;
 }

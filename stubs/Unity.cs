@@ -8,10 +8,9 @@ namespace UnityEngine
 {
     public class Object
     {
-        private string objectName = "";
         internal bool destroyed;
 
-        public virtual string name { get => objectName; set => objectName = value; }
+        public virtual string name { get; set; } = "";
 
         public static implicit operator bool(Object value) => value is not null && !value.destroyed;
         public static bool operator ==(Object a, Object b) => ReferenceEquals(a, b) || (!a && !b);
