@@ -180,7 +180,7 @@ namespace ValheimKeychain
         }
 
         [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.UpdateInventory))]
-        [HarmonyAfter(["Azumatt.AzuExtendedPlayerInventory"])]
+        [HarmonyAfter([KeychainPlugin.InventoryMod])]
         private static class UpdateInventoryPatch
         {
             /// <summary>
