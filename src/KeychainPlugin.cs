@@ -127,8 +127,7 @@ namespace ValheimKeychain
             Inventory? inventory = player.GetInventory();
             if (inventory == null) return null;
 
-            List<ItemDrop.ItemData> items = inventory.GetAllItems();
-            foreach (ItemDrop.ItemData item in items)
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems())
             {
                 // Returns the first equipped item that matches. Null when none does or before the
                 // prefab data is loaded.
