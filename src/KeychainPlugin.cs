@@ -74,7 +74,7 @@ namespace ValheimKeychain
             {
                 GameObject prefab = database.GetItemPrefab(slot.Prefab);
                 ItemDrop drop = prefab ? prefab.GetComponent<ItemDrop>() : null!;
-                slot.Shared = drop ? drop.m_itemData.m_shared! : null!;
+                slot.Shared = drop ? drop.m_itemData.m_shared : null;
             }
 
             // This writes to the prefab's shared item data, so it applies to every item that uses
@@ -296,11 +296,11 @@ namespace ValheimKeychain
             }
             if (!hasKey && expanded) SetExpanded(false);
 
-            Vector2 origin = cells[0]!.NativePosition;
+            Vector2 origin = cells[0].NativePosition;
             float spacing = grid.m_elementSpace;
             // The header appears only when at least one key is known.
             if (hasKey) PositionHeader(firstRect, origin, spacing);
-            if (button!.gameObject.activeSelf != hasKey) button.gameObject.SetActive(hasKey);
+            if (button.gameObject.activeSelf != hasKey) button.gameObject.SetActive(hasKey);
 
             int row = 0;
             foreach (Cell cell in cells)
@@ -402,7 +402,7 @@ namespace ValheimKeychain
                 {
                     // emptyIcon is only created once background is set. After that a null sprite
                     // simply hides it.
-                    if (emptyIcon.sprite != background) emptyIcon.sprite = background!;
+                    if (emptyIcon.sprite != background) emptyIcon.sprite = background;
                     if (emptyIcon.gameObject.activeSelf != background) emptyIcon.gameObject.SetActive(background);
                 }
                 if (background && element!.m_tooltip)
