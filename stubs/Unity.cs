@@ -18,13 +18,11 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o && this == o;
         public override int GetHashCode() => base.GetHashCode();
 
-        /// <summary>Clones the original's whole GameObject under parent and returns the clone's counterpart.</summary>
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        /// <summary>Clones the component's whole GameObject under parent and returns the clone's counterpart.</summary>
+        public static T Instantiate<T>(T original, Transform parent) where T : Component
         {
-            if (original is GameObject gameObject) return (T)(Object)gameObject.Clone(parent);
-            Component component = (Component)(Object)original;
-            GameObject copy = component.gameObject.Clone(parent);
-            return (T)(Object)copy.components[component.gameObject.components.IndexOf(component)];
+            GameObject copy = original.gameObject.Clone(parent);
+            return (T)copy.components[original.gameObject.components.IndexOf(original)];
         }
 
         public static void Destroy(Object target)
